@@ -17,6 +17,14 @@ public class CreditTests
         return port;
     }
 
+    private static HttpListener StartServerStandIn()
+    {
+        int port = FreePort();
+        var server = CreditServerHost.Start(port, "1.0.0");
+        Settings.Default.ServerUrl = $"http://localhost:{port}/";
+        return server;
+    }
+
     private static CreditService NewCreditServiceWithCodes(params string[] codes)
     {
         TestSupport.UseNewAppDataFolder();
@@ -68,9 +76,7 @@ public class CreditTests
     public async Task The_server_stand_in_refuses_every_code_and_they_are_removed()
     {
         var service = NewCreditServiceWithCodes("AAA-111", "BBB-222");
-        int port = FreePort();
-        using var server = CreditServerHost.Start(port, "1.0.0");
-        Settings.Default.ServerUrl = $"http://localhost:{port}/";
+        using var server = StartServerStandIn();
 
         var (verified, message, code, removed) = await service.ConsumeOneCode("/videos/movie.mp4");
 
@@ -100,9 +106,7 @@ public class CreditTests
     public async Task Balance_check_needs_an_email_and_the_stand_in_knows_no_credits()
     {
         var service = NewCreditServiceWithCodes();
-        int port = FreePort();
-        using var server = CreditServerHost.Start(port, "1.0.0");
-        Settings.Default.ServerUrl = $"http://localhost:{port}/";
+        using var server = StartServerStandIn();
 
         var (noEmail, _, askMessage) = await service.CheckBalanceAsync("  ");
         var (success, count, message) = await service.CheckBalanceAsync("someone@example.com");
