@@ -27,5 +27,16 @@ namespace AudioFilter.Properties
             get => (string)this[nameof(ServerUrl)];
             set => this[nameof(ServerUrl)] = value;
         }
+
+        /// <summary>
+        /// The chosen theme: "Light" or "Dark".
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("Light")]
+        public string Theme
+        {
+            get => (string)this[nameof(Theme)];
+            set => this[nameof(Theme)] = value;
+        }
     }
 }

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using AudioFilter.Services;
 using AudioFilter.Views;
 using Microsoft.Win32;
+using ThemeMode = AudioFilter.Services.ThemeMode; // WPF has a System.Windows.ThemeMode too
 
 namespace AudioFilter.ViewModels
 {
