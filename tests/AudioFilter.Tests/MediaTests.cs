@@ -105,6 +105,17 @@ public class MediaTests : IClassFixture<MediaFixture>
     }
 
     [Fact]
+    public async Task A_clip_that_cannot_be_extracted_falls_back_to_the_estimate()
+    {
+        var service = await NewAudioFilterService(await LoadedVosk());
+
+        var result = await service.ProcessVideoAsync(Path.Combine(_media.Folder, "missing.mp4"), _media.SubtitlePath);
+
+        Assert.Contains(result.Findings, line => line.StartsWith("VOSK skipped for 'damn'"));
+        Assert.Equal(2.6 / 11 * 4 - 0.04, result.FindingItems[0].MuteRange!.Start, 3);
+    }
+
+    [Fact]
     public async Task The_output_video_is_silent_inside_the_range_only()
     {
         var service = await NewAudioFilterService(new VoskService());
