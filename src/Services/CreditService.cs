@@ -37,8 +37,7 @@ namespace AudioFilter.Services
                 codes.Add(code);
             else if (!isUnused)
                 codes.Remove(code);
-            Directory.CreateDirectory(Path.GetDirectoryName(_codesPath)!);
-            File.WriteAllLines(_codesPath, codes);
+            SaveCodes(codes);
         }
 
         public (bool success, string message, int exportedCount) ExportCreditsToFile(string path)
@@ -66,10 +65,10 @@ namespace AudioFilter.Services
                     duplicates++;
                     continue;
                 }
-                SaveUsageCode(code, true);
                 stored.Add(code);
                 imported++;
             }
+            SaveCodes(stored);
             return (true, $"Imported {imported} credit(s); {duplicates} were already stored.", imported, duplicates);
         }
 
@@ -131,6 +130,12 @@ namespace AudioFilter.Services
             return (false, removed > 0
                 ? $"None of your credits could be verified; {removed} unavailable credit(s) were removed. Please buy a new credit."
                 : "No credits available. Please buy a credit in the Settings tab.", null, removed);
+        }
+
+        private void SaveCodes(List<string> codes)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_codesPath)!);
+            File.WriteAllLines(_codesPath, codes);
         }
 
         private List<string> LoadCodes() =>
