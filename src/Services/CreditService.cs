@@ -56,19 +56,8 @@ namespace AudioFilter.Services
             if (fileCodes.Count == 0)
                 return (false, "The file contains no credits.", 0, 0);
 
-            var stored = LoadCodes();
-            int imported = 0, duplicates = 0;
-            foreach (var code in fileCodes)
-            {
-                if (stored.Contains(code))
-                {
-                    duplicates++;
-                    continue;
-                }
-                stored.Add(code);
-                imported++;
-            }
-            SaveCodes(stored);
+            int imported = StoreNewCodes(fileCodes);
+            int duplicates = fileCodes.Count - imported;
             return (true, $"Imported {imported} credit(s); {duplicates} were already stored.", imported, duplicates);
         }
 
@@ -85,8 +74,7 @@ namespace AudioFilter.Services
                 var url = new Uri(new Uri(Settings.Default.ServerUrl), $"api/credits?email={Uri.EscapeDataString(email.Trim())}");
                 var answer = await Http.GetFromJsonAsync<JsonElement>(url);
                 var codes = answer.GetProperty("codes").EnumerateArray().Select(c => c.GetString() ?? "").Where(c => c != "").ToList();
-                foreach (var code in codes)
-                    SaveUsageCode(code, true);
+                StoreNewCodes(codes);
 
                 int count = GetUnusedCodeCount();
                 return codes.Count == 0
@@ -130,6 +118,24 @@ namespace AudioFilter.Services
             return (false, removed > 0
                 ? $"None of your credits could be verified; {removed} unavailable credit(s) were removed. Please buy a new credit."
                 : "No credits available. Please buy a credit in the Settings tab.", null, removed);
+        }
+
+        /// <summary>
+        /// Adds the codes that are not stored yet, writing the store once; returns how many were new.
+        /// </summary>
+        private int StoreNewCodes(List<string> codes)
+        {
+            var stored = LoadCodes();
+            int added = 0;
+            foreach (var code in codes)
+            {
+                if (stored.Contains(code)) continue;
+                stored.Add(code);
+                added++;
+            }
+            if (added > 0)
+                SaveCodes(stored);
+            return added;
         }
 
         private void SaveCodes(List<string> codes)
