@@ -165,8 +165,9 @@ namespace AudioFilter.Services
                 progress?.Report($"Extracting full audio for speech recognition...");
                 string tempWav = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(videoPath) + "_full_audio_16k_mono.wav");
 
-                // The temp WAV is keyed only by the video's file name, so a file left from an
-                // earlier run is read instead of extracted again.
+                // The temp WAV is named after the video's file name only, so a file left there by
+                // another video or by an interrupted run is deleted and the audio extracted again.
+                System.IO.File.Delete(tempWav);
                 if (!System.IO.File.Exists(tempWav))
                 {
                     fullPcm = _ffmpegService.ExtractFullAudio(videoPath, tempWav);
@@ -474,9 +475,9 @@ namespace AudioFilter.Services
         {
             int streamCount = _ffmpegService.GetAudioStreamCount(videoPath);
             // The terms are joined with '+', so the sum is nonzero, and muting is enabled,
-            // whenever t lies inside any range. Invariant culture keeps the decimal point a '.',
-            // which FFmpeg expects.
-            string volumeFilter = string.Join("+", muteRanges.Select(r => $"between(t,{r.Start.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)},{r.End.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)})"));
+            // whenever t lies inside any range; with no ranges the expression is 0, so nothing is
+            // muted. Invariant culture keeps the decimal point a '.', which FFmpeg expects.
+            string volumeFilter = string.Join("+", muteRanges.Select(r => $"between(t,{r.Start.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)},{r.End.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)})").DefaultIfEmpty("0"));
 
             var filterBuilder = new System.Collections.Generic.List<string>();
             for (int i = 0; i < streamCount; i++)
@@ -514,7 +515,7 @@ namespace AudioFilter.Services
         {
             int streamCount = _ffmpegService.GetAudioStreamCount(videoPath);
             double totalDuration = _ffmpegService.GetVideoDuration(videoPath);
-            string volumeFilter = string.Join("+", muteRanges.Select(r => $"between(t,{r.Start.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)},{r.End.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)})"));
+            string volumeFilter = string.Join("+", muteRanges.Select(r => $"between(t,{r.Start.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)},{r.End.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)})").DefaultIfEmpty("0"));
 
             // Build a filter_complex that re-creates each audio stream with its muting filter applied
             var filterBuilder = new System.Collections.Generic.List<string>();
@@ -534,10 +535,9 @@ namespace AudioFilter.Services
             string args = $"-i \"{videoPath}\" -progress pipe:1 -nostats -filter_complex \"{complex}\" {maps} " +
                           $"-c:v copy -c:a aac -b:a 192k -ac 2 \"{outputPath}\" -y";
 
-            var process = _ffmpegService.StartProcess(args);
-            // If the process could not be started, the method returns without any output or
-            // progress.
-            if (process == null) return;
+            using var process = _ffmpegService.StartProcess(args);
+            // If the process could not be started, no output is written, and the caller is told.
+            if (process == null) throw new InvalidOperationException("FFmpeg could not be started.");
 
             double lastReportedPercent = 0;
             while (!process.HasExited)
@@ -557,6 +557,8 @@ namespace AudioFilter.Services
                     }
                 }
             }
+            process.WaitForExit();
+            if (process.ExitCode != 0) throw new InvalidOperationException($"FFmpeg failed with exit code {process.ExitCode}.");
         }
 
         public List<SubtitleBlock> ParseSubtitles(string subtitlePath)

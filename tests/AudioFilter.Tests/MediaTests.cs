@@ -90,6 +90,25 @@ public class MediaTests : IClassFixture<MediaFixture>
     }
 
     [Fact]
+    public async Task Long_speech_is_recognized_in_each_videos_own_audio_when_two_videos_share_a_name()
+    {
+        var service = await NewAudioFilterService(await LoadedVosk());
+        string other = TestSupport.NewTempFolder();
+        string silentVideo = Path.Combine(other, "movie.mp4");
+        TestSupport.Run("ffmpeg", $"-v error -y -f lavfi -i color=c=blue:s=160x120:r=10:d=5 -f lavfi -i anullsrc=r=16000:cl=mono " +
+            $"-t 5 -c:v mpeg4 -c:a aac \"{silentVideo}\"");
+        // A block over 60 s makes the service extract each video's whole audio.
+        string subtitle = Path.Combine(other, "long.srt");
+        File.WriteAllText(subtitle, "1\n00:00:00,000 --> 00:01:01,000\nWell this is a damn good day and I love it\n");
+
+        var spoken = await service.ProcessVideoAsync(_media.VideoPath, subtitle);
+        var silent = await service.ProcessVideoAsync(silentVideo, subtitle);
+
+        Assert.Contains(spoken.Findings, line => line.StartsWith("[VOSK MUTE: damn]"));
+        Assert.Contains(silent.Findings, line => line.StartsWith("Vosk did not find 'damn'"));
+    }
+
+    [Fact]
     public async Task Without_the_model_the_range_is_estimated_from_the_subtitle_timing()
     {
         var service = await NewAudioFilterService(new VoskService());
@@ -128,6 +147,11 @@ public class MediaTests : IClassFixture<MediaFixture>
         Assert.True(MaxVolume(output, 0.85, 0.2) < -60);
         Assert.True(MaxVolume(output, 1.3, 0.9) > -40);
         Assert.True(MaxVolume(output, 0.1, 0.6) > -40);
+
+        // With every finding declined there is nothing to mute, and the video is still written.
+        string unmuted = Path.Combine(_media.Folder, "unmuted-output.mp4");
+        service.ProcessVideo(unmuted, _media.VideoPath, new List<MuteRange>());
+        Assert.True(MaxVolume(unmuted, 0.85, 0.2) > -40);
     }
 
     private static double MaxVolume(string path, double start, double length)
