@@ -255,8 +255,9 @@ public class FilterViewModel : INotifyPropertyChanged
             IsBuiltIn = false
         };
         
-        // Add to both live collection and tracking list
-        CustomFilters.Add(newFilter);
+        // Add to the tracking list, and to the live collection when it matches the current search
+        if (string.IsNullOrWhiteSpace(SearchText) || word.Contains(SearchText.Trim(), StringComparison.OrdinalIgnoreCase))
+            CustomFilters.Add(newFilter);
         _allCustomFilters.Add(newFilter);
         
         // Clearing the text also raises CanAddCustomWord, which turns the add command off.

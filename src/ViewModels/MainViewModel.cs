@@ -505,6 +505,8 @@ public class MainViewModel : INotifyPropertyChanged
             }
         }
 
+        // The previous video's subtitle would not match this video.
+        SubtitlePath = string.Empty;
         AppendLog("No subtitle file found. Please select one manually.");
         StatusMessage = "Please select a subtitle file.";
     }
@@ -680,15 +682,25 @@ public class MainViewModel : INotifyPropertyChanged
                 AppendLog($"Declined timestamps: {string.Join(", ", declinedTimestamps)}");
             }
 
-            // Replaces the preflight result. Its mute ranges feed the benchmark and its
-            // OutputVideoPath is used for the final encode.
-            _pendingResult = await Task.Run(() =>
+            // The texts as recognition starts; a finding edited after this gets its ranges from
+            // the segment reprocess that the edit starts.
+            var textsAtStart = FindingsViewModel.Findings.ToDictionary(f => f.Timestamp, f => f.EditedText);
+            var preflightResult = _pendingResult;
+            var speechResult = await Task.Run(() =>
                 _audioFilterService.ProcessVideoAsync(VideoPath, SubtitlePath, progress, default, acceptedTimestamps, timestampToIndexMap, isTimestampAccepted).Result);
+
+            // A filter run started while recognition ran has replaced the preflight result, and
+            // its own recognition fills its findings. Otherwise this result replaces the
+            // preflight one: its mute ranges feed the benchmark and its OutputVideoPath is used
+            // for the final encode.
+            if (_pendingResult != preflightResult && _pendingResult != null)
+                return;
+            _pendingResult = speechResult;
 
             // Copies the recognized mute ranges back onto the findings the user is editing,
             // matched by timestamp. Declined findings keep whatever ranges they had, but only
             // accepted ones are muted in the end.
-            foreach (var finding in FindingsViewModel.Findings.Where(f => f.IsAccepted))
+            foreach (var finding in FindingsViewModel.Findings.Where(f => f.IsAccepted && f.EditedText == textsAtStart[f.Timestamp]))
             {
                 var processedFinding = _pendingResult.FindingItems.FirstOrDefault(f => f.Timestamp == finding.Timestamp);
                 if (processedFinding != null)

@@ -150,6 +150,7 @@ namespace AudioFilter.ViewModels
             if (success)
             {
                 UnusedCodesCount = codeCount;
+                BalanceStatusColor = codeCount > 0 ? "#4CAF50" : "#F44336";
             }
             else
             {
