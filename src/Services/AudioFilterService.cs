@@ -386,9 +386,9 @@ namespace AudioFilter.Services
         {
             // 16 kHz mono 16-bit PCM is 32000 bytes per second, so seconds times this gives a byte
             // offset. For example, exStart 12.5 gives offset 400000.
-            int sampleRate = 16000 * 2;  // 16kHz mono = 32000 bytes/second
-            int startOffset = (int)Math.Round(exStart * sampleRate);
-            int length = (int)Math.Round((exEnd - exStart) * sampleRate);
+            int bytesPerSecond = 16000 * 2;  // 16kHz mono = 32000 bytes/second
+            int startOffset = (int)Math.Round(exStart * bytesPerSecond);
+            int length = (int)Math.Round((exEnd - exStart) * bytesPerSecond);
 
             if (startOffset < 0) startOffset = 0;
             // Clamp the window to the end of the buffer so a clip padded past the end of the audio
@@ -442,28 +442,28 @@ namespace AudioFilter.Services
 
             if (firstIdx >= 0)
             {
-                double txS = block.StartSeconds + firstIdx * wordDur - 0.04;
-                double txE = block.StartSeconds + (firstIdx + nMatchTokens.Length) * wordDur + 0.04;
+                double muteStart = block.StartSeconds + firstIdx * wordDur - 0.04;
+                double muteEnd = block.StartSeconds + (firstIdx + nMatchTokens.Length) * wordDur + 0.04;
 
                 // The estimate never leaves the block's own time span.
-                txS = Math.Max(block.StartSeconds, txS);
-                txE = Math.Min(block.EndSeconds, txE);
+                muteStart = Math.Max(block.StartSeconds, muteStart);
+                muteEnd = Math.Min(block.EndSeconds, muteEnd);
 
                 // Ranges longer than 0.6 s are shrunk to 0.6 s around their midpoint. Slow
                 // subtitles would otherwise mute far more than the word.
-                if ((txE - txS) > 0.6)
+                if ((muteEnd - muteStart) > 0.6)
                 {
-                    double mid = (txS + txE) / 2;
-                    txS = Math.Max(block.StartSeconds, mid - 0.3);
-                    txE = Math.Min(block.EndSeconds, mid + 0.3);
+                    double mid = (muteStart + muteEnd) / 2;
+                    muteStart = Math.Max(block.StartSeconds, mid - 0.3);
+                    muteEnd = Math.Min(block.EndSeconds, mid + 0.3);
                 }
 
                 // Guarantees at least 0.08 s of mute, unless the block ends first.
-                if (txE - txS < 0.08)
-                    txE = Math.Min(block.EndSeconds, txS + 0.08);
+                if (muteEnd - muteStart < 0.08)
+                    muteEnd = Math.Min(block.EndSeconds, muteStart + 0.08);
 
-                findings.Add($"[ESTIMATED MUTE: {matchWord}] => mute {txS:F3} to {txE:F3}\n");
-                return new MuteRange(txS, txE);
+                findings.Add($"[ESTIMATED MUTE: {matchWord}] => mute {muteStart:F3} to {muteEnd:F3}\n");
+                return new MuteRange(muteStart, muteEnd);
             }
 
             // Only reached when the match tokens could not be lined up with the block text.

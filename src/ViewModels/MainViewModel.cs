@@ -313,7 +313,7 @@ public class MainViewModel : INotifyPropertyChanged
             StatusMessage = "FFmpeg could not be initialized.";
             AppendLog("ERROR: FFmpeg could not be downloaded or initialized.");
             
-            var winget = System.Windows.MessageBox.Show(
+            var copyCommandChoice = System.Windows.MessageBox.Show(
                 "FFmpeg is required but not found.\n\n" +
                 "The easiest way to install it:\n\n" +
                 "1. Open PowerShell or Command Prompt\n" +
@@ -325,7 +325,7 @@ public class MainViewModel : INotifyPropertyChanged
                 System.Windows.MessageBoxButton.YesNo,
                 System.Windows.MessageBoxImage.Warning);
 
-            if (winget == System.Windows.MessageBoxResult.Yes)
+            if (copyCommandChoice == System.Windows.MessageBoxResult.Yes)
             {
                 try
                 {
