@@ -56,7 +56,6 @@ namespace AudioFilter.Services
                 string? matchWord = filterWords
                     .Where(f => !string.IsNullOrWhiteSpace(f) && ContainsWholeWord(block.Text, f))
                     .OrderByDescending(f => f.Length)
-                    .ToList()
                     .FirstOrDefault();
 
                 if (matchWord != null)
@@ -174,7 +173,7 @@ namespace AudioFilter.Services
                 }
                 else
                 {
-                    fullPcm = Services.FFmpegService.ReadPcmFromWav(tempWav);
+                    fullPcm = FFmpegService.ReadPcmFromWav(tempWav);
                 }
             }
 
@@ -479,7 +478,7 @@ namespace AudioFilter.Services
             // muted. Invariant culture keeps the decimal point a '.', which FFmpeg expects.
             string volumeFilter = string.Join("+", muteRanges.Select(r => $"between(t,{r.Start.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)},{r.End.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)})").DefaultIfEmpty("0"));
 
-            var filterBuilder = new System.Collections.Generic.List<string>();
+            var filterBuilder = new List<string>();
             for (int i = 0; i < streamCount; i++)
             {
                 // Every audio stream gets the same mute filter. aresample with async=1 keeps the
@@ -488,7 +487,7 @@ namespace AudioFilter.Services
             }
             string complex = string.Join(";", filterBuilder);
 
-            var mapBuilder = new System.Collections.Generic.List<string> { "-map 0:v:0" };
+            var mapBuilder = new List<string> { "-map 0:v:0" };
             for (int i = 0; i < streamCount; i++) mapBuilder.Add($"-map [a{i}]");
             // The '?' makes the subtitle map optional, and -ignore_unknown stops stream types
             // FFmpeg cannot handle from failing the run.
@@ -518,14 +517,14 @@ namespace AudioFilter.Services
             string volumeFilter = string.Join("+", muteRanges.Select(r => $"between(t,{r.Start.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)},{r.End.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)})").DefaultIfEmpty("0"));
 
             // Build a filter_complex that re-creates each audio stream with its muting filter applied
-            var filterBuilder = new System.Collections.Generic.List<string>();
+            var filterBuilder = new List<string>();
             for (int i = 0; i < streamCount; i++)
             {
                 filterBuilder.Add($"[0:a:{i}]aresample=async=1,volume=0:enable='{volumeFilter}'[a{i}]");
             }
             string complex = string.Join(";", filterBuilder);
 
-            var mapBuilder = new System.Collections.Generic.List<string> { "-map 0:v:0" };
+            var mapBuilder = new List<string> { "-map 0:v:0" };
             for (int i = 0; i < streamCount; i++) mapBuilder.Add($"-map [a{i}]");
             mapBuilder.Add("-map 0:s? -ignore_unknown");
             string maps = string.Join(" ", mapBuilder);

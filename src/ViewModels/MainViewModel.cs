@@ -848,7 +848,7 @@ public class MainViewModel : INotifyPropertyChanged
                 _audioFilterService.ProcessVideo(
                     _pendingResult.OutputVideoPath!,
                     VideoPath,
-                    updatedMuteRanges!,
+                    updatedMuteRanges,
                     percent =>
                     Application.Current.Dispatcher.Invoke(() =>
                     {

@@ -49,7 +49,7 @@ namespace AudioFilter.ViewModels
         /// Tracks only the manual check started from this screen, for binding a busy indicator.
         /// </summary>
         private bool _isCheckingUpdate = false; // Local flag for manual check
-        public event System.EventHandler CodePurchased; // Event for MainWindow to subscribe
+        public event EventHandler CodePurchased; // Event for MainWindow to subscribe
         
         public string Email
         {
@@ -119,12 +119,12 @@ namespace AudioFilter.ViewModels
             UpdateLocalBalance();
             
             // Refresh again after a short delay (timing issue on some PCs)
-            System.Threading.Tasks.Task.Run(async () =>
+            Task.Run(async () =>
             {
                 // The second refresh runs 500 ms later on a pool thread and then marshals to the
                 // UI dispatcher, because UpdateLocalBalance sets bound properties and must run on
                 // the UI thread.
-                await System.Threading.Tasks.Task.Delay(500);
+                await Task.Delay(500);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     UpdateLocalBalance();
@@ -132,7 +132,7 @@ namespace AudioFilter.ViewModels
             });
         }
         
-        private async System.Threading.Tasks.Task CheckBalanceAsync()
+        private async Task CheckBalanceAsync()
         {
             IsCheckingBalance = true;
             BalanceStatus = "Checking balance...";
@@ -158,7 +158,7 @@ namespace AudioFilter.ViewModels
             }
         }
         
-        private async System.Threading.Tasks.Task CheckForUpdatesManualAsync()
+        private async Task CheckForUpdatesManualAsync()
         {
              IsCheckingUpdate = true;
              UpdateStatus = "Checking for updates...";
@@ -279,7 +279,7 @@ namespace AudioFilter.ViewModels
             }
         }
         
-        private async System.Threading.Tasks.Task ImportCreditsAsync()
+        private async Task ImportCreditsAsync()
         {
             try
             {
