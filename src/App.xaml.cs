@@ -15,15 +15,15 @@ namespace AudioFilter
             {
                 try
                 {
-                    // Migrar configuraciones de versiones anteriores al directorio persistente
+                    // Carry settings over from an earlier version of the app
                     Settings.Default.Upgrade();
                     Settings.Default.SettingsUpgraded = true;
                     Settings.Default.Save();
                 }
-                catch { /* No críticos */ }
+                catch { /* Not critical */ }
             }
 
-            // Inicializar servicios transversales antes de mostrar la ventana principal
+            // Create the shared services before the main window is shown
             var themeService = new ThemeService();
             themeService.ApplyTheme();
 
@@ -32,7 +32,7 @@ namespace AudioFilter
             Current.Resources["ThemeService"] = themeService;
             Current.Resources["CreditService"] = creditService;
 
-            // Verificar versión en segundo plano poco después de que la ventana principal esté lista
+            // Check the version in the background shortly after the main window is ready
             EventHandler? onActivated = null;
             onActivated = async (_, _) =>
             {

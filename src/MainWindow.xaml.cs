@@ -32,7 +32,7 @@ namespace AudioFilter
         {
             if (_viewModel == null) return;
 
-            _viewModel.SelectedTabIndex = 0; // Settings tab ahora es el primero
+            _viewModel.SelectedTabIndex = 0; // Settings is the first tab
 
             if (startDownload)
             {

@@ -49,7 +49,7 @@ namespace AudioFilter.ViewModels
         /// Tracks only the manual check started from this screen, for binding a busy indicator.
         /// </summary>
         private bool _isCheckingUpdate = false; // Local flag for manual check
-        public event EventHandler CodePurchased; // Event for MainWindow to subscribe
+        public event EventHandler CodePurchased; // Event for MainViewModel to subscribe
         
         public string Email
         {
@@ -215,7 +215,7 @@ namespace AudioFilter.ViewModels
                     // Update balance
                     UpdateLocalBalance();
 
-                    // Notify MainWindow to update tray/sidebar
+                    // Notify MainViewModel, which resumes processing after a purchase from its prompt
                     CodePurchased?.Invoke(this, EventArgs.Empty);
                 }
             }
