@@ -164,17 +164,7 @@ namespace AudioFilter.Services
                 progress?.Report($"Extracting full audio for speech recognition...");
                 string tempWav = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(videoPath) + "_full_audio_16k_mono.wav");
 
-                // The temp WAV is named after the video's file name only, so a file left there by
-                // another video or by an interrupted run is deleted and the audio extracted again.
-                System.IO.File.Delete(tempWav);
-                if (!System.IO.File.Exists(tempWav))
-                {
-                    fullPcm = _ffmpegService.ExtractFullAudio(videoPath, tempWav);
-                }
-                else
-                {
-                    fullPcm = FFmpegService.ReadPcmFromWav(tempWav);
-                }
+                fullPcm = _ffmpegService.ExtractFullAudio(videoPath, tempWav);
             }
 
             result.Findings.Add($"Muting Log - {DateTime.Now}");
