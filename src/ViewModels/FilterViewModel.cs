@@ -255,10 +255,9 @@ public class FilterViewModel : INotifyPropertyChanged
             IsBuiltIn = false
         };
         
-        // Add to the tracking list, and to the live collection when it matches the current search
-        if (string.IsNullOrWhiteSpace(SearchText) || word.Contains(SearchText.Trim(), StringComparison.OrdinalIgnoreCase))
-            CustomFilters.Add(newFilter);
+        // Add to the tracking list, then refill the live collection with the current search
         _allCustomFilters.Add(newFilter);
+        UpdateFilteredCollection(CustomFilters, _allCustomFilters, SearchText.Trim());
         
         // Clearing the text also raises CanAddCustomWord, which turns the add command off.
         NewCustomWord = string.Empty;
